@@ -27,7 +27,7 @@ namespace LastChance
 {
     /// <summary>
     /// BepInEx reads the GUID, name and version constants from this attribute, and
-    /// Info.Metadata.GUID in Awake names the Harmony instance, so UnpatchSelf in OnDestroy removes
+    /// Info.Metadata.GUID in Awake names the Harmony instance, so UnpatchAll(Id) in OnDestroy removes
     /// only the patches this plugin applied.
     /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
@@ -1298,10 +1298,11 @@ namespace LastChance
 
         /// <summary>
         /// Revives in place. A deadSet avatar first goes through Revive(false); then HP is set to
-        /// the session's revived health, the tumble is ended, the safe pose is restored now and
-        /// queued for three more frames, protection is applied, and red eyes are turned off. Any
-        /// failure falls back to a vanilla death. On success the knockdown snapshot and the queued
-        /// restore are kept for UpdatePendingPositionRestores to finish.
+        /// the session's revived health, the avatar leaves ActiveAvatars and the tumble is ended,
+        /// the safe pose is restored now and queued for three more frames, protection is applied,
+        /// and red eyes are turned off. Any failure falls back to a vanilla death. On success the
+        /// knockdown snapshot and the queued restore are kept for UpdatePendingPositionRestores to
+        /// finish.
         /// </summary>
         private static void TriggerNativeRevive(string key, PlayerAvatar avatar, DownedSession session)
         {
@@ -1337,6 +1338,8 @@ namespace LastChance
                 object healthValue = Convert.ChangeType(session.RevivedHealth, PlayerHealthValueField.FieldType, CultureInfo.InvariantCulture);
                 PlayerHealthValueField.SetValue(health, healthValue);
 
+                // Leaves ActiveAvatars first, or the stand-up lock would refuse this TumbleSet(false).
+                ActiveAvatars.Remove(key);
                 StopNativeTumble(avatar);
                 if (snapshot != null)
                 {
@@ -1625,7 +1628,7 @@ namespace LastChance
         {
             DevTestMenu.Dispose();
 
-            try { _harmony?.UnpatchSelf(); }
+            try { _harmony?.UnpatchAll(_harmony.Id); }
             catch (Exception ex) { Logger.LogError($"Error while removing Harmony patches: {ex}"); }
 
             NativeDownedHud.Dispose();

@@ -1,0 +1,21 @@
+// Stand-in for BepInEx's logging: a ManualLogSource writes each line to the console with its level.
+using System;
+
+namespace BepInEx.Logging
+{
+    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+
+    public sealed class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public string SourceName { get; }
+
+        public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+}
