@@ -24,6 +24,8 @@ namespace LastChance.Example
         private Player _localPlayer;
         private Player _teammatePlayer;
         private bool _teammateHelping;
+        private bool _teammateDown;
+        private int _teammateProgress;
         private TextMeshProUGUI _healthText;
 
         public Host(string configDir)
@@ -84,6 +86,7 @@ namespace LastChance.Example
                 if (_teammateHelping) PublishTeammateHelpIntent();
                 _healthText.text = Local.playerHealth.health.ToString(CultureInfo.InvariantCulture);
                 EngineLoop.RunFrame(deltaTime);
+                if (_teammateDown) AbsorbTeammateHeal();
             }
         }
 
@@ -201,7 +204,25 @@ namespace LastChance.Example
             if (Teammate == null) return "no teammate";
             Teammate.tumble.TumbleSet(true, false);
             Teammate.playerHealth.health = 0;
+            _teammateDown = true;
+            _teammateProgress = 0;
             return string.Empty;
+        }
+
+        /// <summary>
+        /// What the teammate's own add-on does with a heal that reaches it while it is down: the
+        /// health counts as revive progress and its HP stays 0, until 50 revives it with 15 HP.
+        /// </summary>
+        private void AbsorbTeammateHeal()
+        {
+            int healed = Teammate.playerHealth.health;
+            if (healed <= 0) return;
+            Teammate.playerHealth.health = 0;
+            _teammateProgress += healed;
+            if (_teammateProgress < 50) return;
+            _teammateDown = false;
+            Teammate.playerHealth.health = 15;
+            Teammate.tumble.TumbleSet(false, false);
         }
 
         /// <summary>The helper's grabber takes hold of (or lets go of) the target's health grab.</summary>
@@ -259,6 +280,7 @@ namespace LastChance.Example
                 text.AppendLine($"enemy sees player on screen: {Enemy.GetComponent<EnemyOnScreen>().GetOnScreen(Local)}");
             }
             if (Teammate != null) text.AppendLine($"teammate HP: {Teammate.playerHealth.health}");
+            if (_teammateDown) text.AppendLine($"teammate revive progress: {_teammateProgress}/50");
             foreach (Player player in PhotonNetwork.PlayerList)
                 text.AppendLine($"properties {player.NickName}: {string.Join(", ", player.CustomProperties.Select(p => FormattableString.Invariant($"{p.Key}={p.Value}")))}");
             foreach (IGrouping<string, string> rpc in PhotonNetwork.SentRpcs.GroupBy(r => r))

@@ -13,8 +13,16 @@ namespace LastChance.Tests
     {
         internal const string ConfigName = "LastChance.LastChance.cfg";
 
-        /// <summary>Settings are "Section.Key=Value".</summary>
-        internal static Host Start(params string[] settings) => Start(NewConfigDir(settings), out _);
+        /// <summary>
+        /// Settings are "Section.Key=Value". The scene first runs 40 frames, as a game runs before
+        /// any hit; the add-on's HUD throttles, static across hosts, then have passed.
+        /// </summary>
+        internal static Host Start(params string[] settings)
+        {
+            Host host = Start(NewConfigDir(settings), out _);
+            host.RunFrames(40);
+            return host;
+        }
 
         internal static Host Start(string configDir, out string configFile)
         {
