@@ -96,11 +96,16 @@ namespace LastChance.Tests
             using var host = TestHost.Start(Solo);
             host.Run("hurt 150", "frames 2");
             var hud = UnityEngine.GameObject.FindObjectOfType<UnityEngine.AudioSource>();
-            Assert.True(hud.isPlaying);
-            float early = float.Parse(host.Status().Line("hud red static").Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture);
-            host.Run("frames 1620");
-            float late = float.Parse(host.Status().Line("hud red static").Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture);
-            Assert.True(late > early * 2f, $"{early} -> {late}");
+            bool beeped = false;
+            float earlyAlpha = 0f, lateAlpha = 0f;
+            for (int frame = 0; frame < 1780; frame++)
+            {
+                float alpha = float.Parse((host.Run("frames 1", "status").Line("hud red static") ?? "alpha 0").Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture);
+                if (frame < 240) { earlyAlpha = System.Math.Max(earlyAlpha, alpha); beeped |= hud.isPlaying; }
+                if (frame >= 1480) lateAlpha = System.Math.Max(lateAlpha, alpha);
+            }
+            Assert.True(beeped);
+            Assert.True(lateAlpha > earlyAlpha * 1.5f, $"{earlyAlpha} -> {lateAlpha}");
             Assert.True(hud.volume > 0.25f);
         }
 

@@ -41,7 +41,7 @@ namespace LastChance.Integration
             // While the panel is open, the cursor is unlocked and shown every frame, which
             // overrides any other code that locks it between frames. Escape closes the panel and
             // restores the saved cursor state.
-            if (_open) { if (Input.GetKeyDown(KeyCode.Escape)) Close(); Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
+            if (_open) { if (Input.GetKeyDown(KeyCode.Escape)) Close(); else { Cursor.lockState = CursorLockMode.None; Cursor.visible = true; } }
             UpdateTrainingTarget();
         }
 
