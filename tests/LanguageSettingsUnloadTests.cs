@@ -42,12 +42,9 @@ namespace LastChance.Tests
         public void MissingTextFallsBackToEnglish()
         {
             using var host = TestHost.Start("Language.Language=Español");
-            host.Run("teammate", "mode multi", "frames 160", "hurt 150", "teammate-grab");
-            bool english = false;
-            for (int i = 0; i < 120; i++)
-                english |= host.Run("frames 1", "status").Line("hud GiveUpHint") == "A TEAMMATE IS HELPING — TIMER PAUSED";
-            Assert.True(english);
-            Assert.Equal("ESTÁS HERIDO", host.Status().Line("hud DownedTitle"));
+            string status = host.Run("teammate", "mode multi", "frames 160", "hurt 150", "teammate-grab", "frames 30", "status");
+            Assert.Equal("A TEAMMATE IS HELPING — TIMER PAUSED", status.Line("hud GiveUpHint"));
+            Assert.Equal("ESTÁS HERIDO", status.Line("hud DownedTitle"));
         }
     }
 

@@ -58,13 +58,11 @@ namespace LastChance.Tests
         public void TeammateGrabPausesCountdownAndShowsBeingHelped()
         {
             using var host = TestHost.Start();
-            host.Run("teammate", "mode multi", "frames 160", "hurt 150", "teammate-grab");
-            bool helpedShown = false;
-            for (int i = 0; i < 600; i++)
-                helpedShown |= host.Run("frames 1", "status").Line("hud GiveUpHint") == "A TEAMMATE IS HELPING — TIMER PAUSED";
-            Assert.True(helpedShown);
-            Assert.True(int.Parse(host.Status().Line("hud DownedTimer")) >= 27);
-            Assert.Equal(0, Progress(host.Status()));
+            string status = host.Run("teammate", "mode multi", "frames 160", "hurt 150", "teammate-grab", "frames 600", "status");
+            Assert.Equal("30", status.Line("hud DownedTimer"));
+            Assert.Equal("A TEAMMATE IS HELPING — TIMER PAUSED", status.Line("hud GiveUpHint"));
+            Assert.Equal(0, Progress(status));
+            Assert.Equal("[G]  GIVE UP", host.Run("teammate-grab off", "frames 60", "status").Line("hud GiveUpHint"));
         }
 
         [Fact]

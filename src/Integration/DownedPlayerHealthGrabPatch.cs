@@ -357,8 +357,8 @@ internal static class DownedPlayerHealthGrabPatch
             NativeDownedHud.ShowHelperHud(false, false, 0);
         }
 
-        // Any eligible grabber pauses the countdown, even one not holding the key. The 0.2 s
-        // window is renewed on each 0.25 s poll.
+        // Any eligible grabber pauses the countdown, even one not holding the key. The 0.3 s
+        // window outlasts the 0.25 s poll that renews it, so no time leaks between polls.
         if (hasHelper)
             LastChancePlugin.PauseDownedCountdown(target, HelpCountdownPause);
     }
@@ -550,7 +550,7 @@ internal static class DownedPlayerHealthGrabPatch
     // Minimum time between two transfers to the same downed player.
     private const float HelpServicePeriod = 1f;
     // Countdown suppression window while a helper is holding on.
-    private const float HelpCountdownPause = 0.2f;
+    private const float HelpCountdownPause = 0.3f;
     // TTL guards against crashes/loss of focus; the explicit clear on release
     // remains immediate.
     private const float HelpPropertyTtl = 2.5f;
