@@ -38,10 +38,9 @@ namespace LastChance.Example
             Paths.ConfigPath = configDir;
             BuildScene();
             _loader = new GameObject("BepInEx_Manager");
-            Plugin = _loader.AddComponent<LastChancePlugin>();
+            _loader.AddComponent<LastChancePlugin>();
         }
 
-        public LastChancePlugin Plugin { get; }
         public PlayerAvatar Local { get; private set; }
         public PlayerAvatar Teammate { get; private set; }
         public Enemy Enemy { get; private set; }
