@@ -5,15 +5,13 @@ namespace LastChance.Tests
 {
     public class DevMenuTests
     {
-        private static readonly string Solo = "General.EnableInSinglePlayer=true";
-
         private static string Click(LastChance.Example.Host host, string caption) =>
             host.Run("click " + caption, "frames 1", "status");
 
         [Fact]
         public void F6OpensWindowAndEscapeOrCloseButtonRestoresCursor()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("press F6", "frames 1", "status");
             Assert.Equal("LAST CHANCE | FERRAMENTAS DE TESTE", status.Line("gui window"));
             Assert.Equal("None, visible True", status.Line("cursor"));
@@ -29,7 +27,7 @@ namespace LastChance.Tests
         [Fact]
         public void ButtonsDriveTheLocalTestHooksInSolo()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             host.Run("press F6", "frames 1");
             string status = Click(host, "Iniciar");
             Assert.Equal("0", status.Line("HP"));
@@ -50,7 +48,7 @@ namespace LastChance.Tests
         [Fact]
         public void ButtonsRefuseOutsideSolo()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             host.Run("teammate", "mode multi", "press F6", "frames 1");
             Assert.StartsWith("Não foi possível iniciar.", Click(host, "Iniciar").Line("gui label: STATUS"));
             Assert.Equal("O jogador local precisa estar nocauteado em uma partida solo.", Click(host, "Adicionar +10").Line("gui label: STATUS"));
@@ -61,7 +59,7 @@ namespace LastChance.Tests
         [Fact]
         public void TrainingTargetIsCreatedMovedResetAndRemoved()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("press F6", "frames 1", "status");
             Assert.Contains("gui button (disabled): Simular que está carregando: DESLIGADA", status);
             Assert.Equal("ALVO DE TREINAMENTO", Click(host, "Criar").Line("training target at (0.00, 0.00, 2.60)"));
@@ -85,7 +83,7 @@ namespace LastChance.Tests
         [Fact]
         public void TrainingTargetFillsOnlyNearby()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             host.Run("press F6", "frames 1", "click Criar", "frames 1", "click Simular", "frames 1", "move 0 0 -5", "hold R");
             string status = host.Run("frames 120", "status");
             Assert.Equal("SEGURE R PARA AJUDAR / 0/50 HP", status.Line("training target at (0.00, 0.00, 2.60)"));

@@ -4,12 +4,10 @@ namespace LastChance.Tests
 {
     public class DownedFlowTests
     {
-        private static readonly string Solo = "General.EnableInSinglePlayer=true";
-
         [Fact]
         public void LethalHurtDownsPlayerWithPanelAndHiddenGameHud()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("frames 30", "hurt 150", "frames 2", "status");
             Assert.Equal("0", status.Line("HP"));
             Assert.Equal("False", status.Line("dead"));
@@ -27,7 +25,7 @@ namespace LastChance.Tests
         [Fact]
         public void DirectPlayerDeathWhileAliveDownsPlayer()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("frames 30", "kill", "frames 2", "status");
             Assert.Equal("0", status.Line("HP"));
             Assert.Equal("False", status.Line("dead"));
@@ -37,7 +35,7 @@ namespace LastChance.Tests
         [Fact]
         public void CountdownExpiryRunsGameDeath()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("hurt 150", "frames 1790", "status");
             Assert.Equal("False", status.Line("dead"));
             status = host.Run("frames 20", "status");
@@ -49,7 +47,7 @@ namespace LastChance.Tests
         [Fact]
         public void GiveUpKeyRunsGameDeathAtOnce()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("hurt 150", "frames 5", "press G", "frames 1", "status");
             Assert.Equal("True", status.Line("dead"));
         }
@@ -57,7 +55,7 @@ namespace LastChance.Tests
         [Fact]
         public void HealthPacksCountAsProgressAndReviveAtTarget()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("hurt 150", "frames 2", "heal 25", "frames 10", "status");
             Assert.Equal("REVIVE PROGRESS  25/50 HP", status.Line("hud DownedProgress"));
             Assert.Equal("0", status.Line("HP"));
@@ -71,7 +69,7 @@ namespace LastChance.Tests
         [Fact]
         public void ReviveRestoresGroundedPoseWithProtectionAndGameHud()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("frames 60", "move 0 5 0", "hurt 150", "frames 2", "heal 50", "frames 1", "status");
             Assert.Equal("15", status.Line("HP"));
             Assert.Equal("False", status.Line("tumbling"));
@@ -93,7 +91,7 @@ namespace LastChance.Tests
         [Fact]
         public void UrgencyBeepsAndRedStaticGrowInFinalSeconds()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             host.Run("hurt 150", "frames 2");
             var hud = UnityEngine.GameObject.FindObjectOfType<UnityEngine.AudioSource>();
             bool beeped = false;
@@ -112,15 +110,15 @@ namespace LastChance.Tests
         [Fact]
         public void RedEyesStayOnWhileDownedThroughRefreshes()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             Assert.Equal("Red", host.Run("hurt 150", "frames 2", "status").Line("eyes"));
             Assert.Equal("Red", host.Run("frames 600", "status").Line("eyes"));
         }
 
         [Theory]
         [InlineData("General.EnableInSinglePlayer=false", "solo")]
-        [InlineData("General.EnableInSinglePlayer=true", "menu")]
-        [InlineData("General.EnableInSinglePlayer=true", "shop")]
+        [InlineData(TestHost.Solo, "menu")]
+        [InlineData(TestHost.Solo, "shop")]
         [InlineData("General.EnableMod=false", "solo")]
         public void ClosedGateLetsTheGameKill(string setting, string mode)
         {

@@ -5,12 +5,10 @@ namespace LastChance.Tests
 {
     public class EnemyAndInputTests
     {
-        private static readonly string Solo = "General.EnableInSinglePlayer=true";
-
         [Fact]
         public void EnemyDropsAndIgnoresDownedPlayerUntilRevive()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             Assert.Equal("Local", host.Run("enemy", "frames 30", "status").Line("enemy target"));
             string status = host.Run("hurt 150", "frames 30", "status");
             Assert.Equal("none", status.Line("enemy target"));
@@ -27,7 +25,7 @@ namespace LastChance.Tests
         [Fact]
         public void DownedPlayerCannotWalkStepOrStandUp()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("hurt 150", "hold W", "frames 60", "press Space", "frames 1", "status");
             Assert.Equal("0 0; vector (0.00, 0.00)", status.Line("movement axes"));
             Assert.Equal("0", status.Line("footsteps"));

@@ -6,12 +6,10 @@ namespace LastChance.Tests
 {
     public class LanguageTests
     {
-        private static readonly string Solo = "General.EnableInSinglePlayer=true";
-
         [Fact]
         public void FixedLanguageIgnoresGameLocale()
         {
-            using var host = TestHost.Start(Solo, "Language.Language=Deutsch");
+            using var host = TestHost.Start(TestHost.Solo, "Language.Language=Deutsch");
             string status = host.Run("locale pt-BR", "frames 400", "hurt 150", "frames 10", "status");
             Assert.Equal("DU BIST AM BODEN", status.Line("hud DownedTitle"));
             Assert.Equal("[G]  AUFGEBEN", status.Line("hud GiveUpHint"));
@@ -20,7 +18,7 @@ namespace LastChance.Tests
         [Fact]
         public void AutoFollowsGameLocaleWithinFiveSecondsAndFallsBackToEnglish()
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             Assert.Equal("VOCÊ FOI NOCAUTEADO", host.Run("locale pt-BR", "frames 305", "hurt 150", "frames 10", "status").Line("hud DownedTitle"));
             Assert.Equal("DU BIST AM BODEN", host.Run("locale de", "frames 305", "status").Line("hud DownedTitle"));
             Assert.Equal("YOU ARE DOWN", host.Run("locale xx", "frames 305", "status").Line("hud DownedTitle"));
@@ -34,7 +32,7 @@ namespace LastChance.Tests
         [InlineData("en-US", "YOU ARE DOWN")]
         public void LocaleCodesMapToLanguages(string locale, string title)
         {
-            using var host = TestHost.Start(Solo);
+            using var host = TestHost.Start(TestHost.Solo);
             Assert.Equal(title, host.Run($"locale {locale}", "frames 305", "hurt 150", "frames 10", "status").Line("hud DownedTitle"));
         }
 
@@ -66,7 +64,7 @@ namespace LastChance.Tests
         [Fact]
         public void OutOfRangeValuesClampAndUnreadableOnesTakeTheDefault()
         {
-            string dir = TestHost.NewConfigDir("General.EnableInSinglePlayer=true", "Gameplay.CountdownSeconds=200", "Gameplay.RevivedHealth=abc");
+            string dir = TestHost.NewConfigDir(TestHost.Solo, "Gameplay.CountdownSeconds=200", "Gameplay.RevivedHealth=abc");
             using var host = TestHost.Start(dir, out string file);
             Assert.Contains("CountdownSeconds = 120", File.ReadAllText(file));
             Assert.Contains("RevivedHealth = 15", File.ReadAllText(file));
@@ -76,7 +74,7 @@ namespace LastChance.Tests
         [Fact]
         public void UnknownLanguageBecomesAuto()
         {
-            string dir = TestHost.NewConfigDir("General.EnableInSinglePlayer=true", "Language.Language=Klingon");
+            string dir = TestHost.NewConfigDir(TestHost.Solo, "Language.Language=Klingon");
             using var host = TestHost.Start(dir, out string file);
             Assert.Contains("Language = Auto", File.ReadAllText(file));
             Assert.Equal("DU BIST AM BODEN", host.Run("locale de", "frames 305", "hurt 150", "frames 10", "status").Line("hud DownedTitle"));
@@ -88,7 +86,7 @@ namespace LastChance.Tests
         [Fact]
         public void UnloadRemovesPatchesAndRestoresGameHud()
         {
-            using var host = TestHost.Start("General.EnableInSinglePlayer=true");
+            using var host = TestHost.Start(TestHost.Solo);
             string status = host.Run("hurt 150", "frames 10", "unload", "frames 2", "status");
             Assert.Null(status.Line("hud DownedTitle"));
             Assert.Equal("40", status.Line("hud EnergyUI"));

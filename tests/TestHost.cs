@@ -12,6 +12,7 @@ namespace LastChance.Tests
     internal static class TestHost
     {
         internal const string ConfigName = "LastChance.LastChance.cfg";
+        internal const string Solo = "General.EnableInSinglePlayer=true";
 
         /// <summary>
         /// Settings are "Section.Key=Value". The scene first runs 40 frames, as a game runs before

@@ -118,8 +118,6 @@ namespace BepInEx.Configuration
             _value = ClampValue(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -128,7 +126,6 @@ namespace BepInEx.Configuration
                 T clamped = ClampValue(value);
                 if (EqualityComparer<T>.Default.Equals(clamped, _value)) return;
                 _value = clamped;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 _file.Save();
             }
         }

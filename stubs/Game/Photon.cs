@@ -40,8 +40,6 @@ namespace Photon.Realtime
             foreach (KeyValuePair<object, object> pair in propertiesToSet) CustomProperties[pair.Key] = pair.Value;
             return true;
         }
-
-        public override string ToString() => $"#{ActorNumber} '{NickName}'";
     }
 
     public class Room
@@ -73,7 +71,6 @@ namespace Photon.Pun
     {
         public int ViewID { get; set; }
         public Player Owner { get; set; }
-        public bool IsMine => Owner == null || Owner == PhotonNetwork.LocalPlayer;
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters) => Send(methodName, target.ToString(), parameters);
         public void RPC(string methodName, Player targetPlayer, params object[] parameters) => Send(methodName, targetPlayer.NickName, parameters);

@@ -9,11 +9,9 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public enum KeyCode
@@ -116,9 +114,7 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.unscaledDeltaTime = deltaTime;
-            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.frameCount++;
             Behaviours.RemoveAll(b => b.Destroyed);
             foreach (Behaviour behaviour in Behaviours.ToList())
                 if (!behaviour.Destroyed && behaviour.isActiveAndEnabled) Invoke(behaviour, "Update");

@@ -72,14 +72,6 @@ namespace UnityEngine
             return n <= 0f ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
-        {
-            Vector3 a = axis.normalized;
-            float half = degrees * Mathf.Deg2Rad * 0.5f;
-            float s = (float)Math.Sin(half);
-            return new Quaternion(a.x * s, a.y * s, a.z * s, (float)Math.Cos(half));
-        }
-
         /// <summary>Rotation whose forward is the given direction, with world up kept upward.</summary>
         public static Quaternion LookRotation(Vector3 forward)
         {
@@ -129,7 +121,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Deg2Rad = PI / 180f;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;

@@ -34,8 +34,6 @@ namespace UnityEngine
             obj.OnDestroyed();
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         internal virtual void OnDestroyed()
         {
             Destroyed = true;

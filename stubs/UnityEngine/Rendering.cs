@@ -30,7 +30,6 @@ namespace UnityEngine
         private MaterialPropertyBlock _block = new MaterialPropertyBlock();
         public bool enabled { get; set; } = true;
         public void SetPropertyBlock(MaterialPropertyBlock block) => _block = block;
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.SetColor("_Color", _block.GetColor("_Color"));
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -76,7 +75,6 @@ namespace UnityEngine
             _pixels = (Color[])colors.Clone();
         }
 
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
