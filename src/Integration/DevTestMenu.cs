@@ -142,8 +142,9 @@ namespace LastChance.Integration
             if (_trainingTarget == null) { _trainingTargetNear = false; return; }
             var local = LastChancePlugin.FindCurrentLocalAvatar();
             _trainingTargetNear = local != null && Vector3.Distance(local.transform.position, _trainingTarget.transform.position) <= 4.5f;
-            // Turns the label's forward axis toward the main camera every frame.
-            if (_trainingTargetLabel != null && Camera.main != null) _trainingTargetLabel.transform.rotation = Quaternion.LookRotation(Camera.main.transform.position - _trainingTargetLabel.transform.position);
+            // Turns the label's forward axis away from the main camera every frame, as a text mesh
+            // reads from behind its forward axis; facing the camera would show it mirrored.
+            if (_trainingTargetLabel != null && Camera.main != null) _trainingTargetLabel.transform.rotation = Quaternion.LookRotation(_trainingTargetLabel.transform.position - Camera.main.transform.position);
             // Only the configured shortcut's main key is checked, so its modifiers are ignored.
             // Progress grows by 10 HP per unscaled second, with each frame's time capped at 0.1 s.
             // With a 50 HP goal the hold takes 5 s, and a 1 s hitch adds 1 HP rather than 10.

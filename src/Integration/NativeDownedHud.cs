@@ -316,11 +316,11 @@ internal static class NativeDownedHud
         if (!_helperPanel.activeSelf) _helperPanel.SetActive(true);
 
         // Title and status are fixed strings, not taken from LastChanceLanguage, and are written
-        // once per visible stretch.
+        // once per visible stretch; the status names the configured help key.
         if (!_helperHudInitialized)
         {
             SetText(_helperTitle, "AJUDANDO COLEGA");
-            SetText(_helperStatus, "SEGURE R PARA AJUDAR");
+            SetText(_helperStatus, $"SEGURE {LastChance.Configuration.LastChanceConfig.HelpHoldKey.Value.MainKey} PARA AJUDAR");
             _helperHudInitialized = true;
         }
         // Negative health is shown as 0; this clamped value is also what the change check
@@ -434,9 +434,9 @@ internal static class NativeDownedHud
             return true;
         }
 
-        // A container whose parent no longer matches the owner is stale; Dispose clears it along
-        // with all related state before rebuilding.
-        if (_container != null) Dispose();
+        // A container whose parent no longer matches the owner, or that the game destroyed with
+        // its canvas, is stale; Dispose clears it along with all related state before rebuilding.
+        if (!ReferenceEquals(_container, null)) Dispose();
         // The throttle applies only to new builds, after the fast path.
         if (UnityEngine.Time.unscaledTime < _nextOwnerLookup) return false;
         _nextOwnerLookup = UnityEngine.Time.unscaledTime + 0.5f;
@@ -635,7 +635,8 @@ internal static class NativeDownedHud
         var rect = CreateRect(name, parent, anchor, anchor, pivot, position, size);
         if (rect.GetComponent<CanvasRenderer>() == null) rect.gameObject.AddComponent<CanvasRenderer>();
         var text = rect.gameObject.AddComponent(type);
-        SetProperty(text, "fontSize", fontSize);
+        // TMP's font size is a float, legacy Text's an int.
+        SetProperty(text, "fontSize", type == _tmpTextType ? fontSize : (object)(int)fontSize);
         SetProperty(text, "color", new Color(.94f, .91f, .90f, 1f));
         SetProperty(text, "raycastTarget", false);
         SetProperty(text, "enableWordWrapping", false);
