@@ -452,14 +452,14 @@ namespace LastChance.Integration
             // first one was.
             if (!allMatch && Time.unscaledTime - _roomHandshakeStartedAt < 6.0f)
             {
-                SetCompatibility(false, "Waiting for all players to advertise Last Chance 0.2.20.");
+                SetCompatibility(false, $"Waiting for all players to advertise Last Chance {LastChancePlugin.PluginVersion}.");
                 return;
             }
 
             SetCompatibility(allMatch,
                 allMatch
-                    ? "All players advertise Last Chance 0.2.20."
-                    : "At least one player is missing Last Chance 0.2.20; downed gameplay is disabled in this room.");
+                    ? $"All players advertise Last Chance {LastChancePlugin.PluginVersion}."
+                    : $"At least one player is missing Last Chance {LastChancePlugin.PluginVersion}; downed gameplay is disabled in this room.");
         }
 
         /// <summary>
@@ -479,7 +479,7 @@ namespace LastChance.Integration
                 if (hashType == null) return false;
                 var values = Activator.CreateInstance(hashType);
                 if (values is not IDictionary dictionary) return false;
-                dictionary[VersionProperty] = "0.2.20";
+                dictionary[VersionProperty] = LastChancePlugin.PluginVersion;
 
                 var playerType = localPlayer.GetType();
                 if (!SetCustomPropertiesMethodCache.TryGetValue(playerType, out var method))
@@ -525,7 +525,7 @@ namespace LastChance.Integration
             {
                 var props = ReadInstanceMember(player, "CustomProperties");
                 if (props is not IDictionary dictionary || !dictionary.Contains(VersionProperty)) return false;
-                return string.Equals(Convert.ToString(dictionary[VersionProperty]), "0.2.20", StringComparison.Ordinal);
+                return string.Equals(Convert.ToString(dictionary[VersionProperty]), LastChancePlugin.PluginVersion, StringComparison.Ordinal);
             }
             catch { return false; }
         }
