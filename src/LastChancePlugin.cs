@@ -112,7 +112,7 @@ namespace LastChance
         /// <summary>
         /// A key is present only while this class itself calls PlayerDeath, from
         /// TriggerVanillaDeath or the failed-revive fallback; it is removed in a finally block
-        /// right after, and ConsumeForcedVanillaDeath reads it during that window.
+        /// right after, and IsForcedVanillaDeath reads it during that window.
         /// </summary>
         private static readonly HashSet<string> ForcedVanillaDeaths = new(StringComparer.Ordinal);
         /// <summary>
@@ -502,7 +502,7 @@ namespace LastChance
         /// Read-only: unlike ConsumeLethalDamagePending it does not remove the key; the key is
         /// cleared by the code that added it.
         /// </summary>
-        internal static bool ConsumeForcedVanillaDeath(PlayerAvatar? avatar) =>
+        internal static bool IsForcedVanillaDeath(PlayerAvatar? avatar) =>
             avatar != null && ForcedVanillaDeaths.Contains(GetPlayerKey(avatar));
 
         /// <summary>

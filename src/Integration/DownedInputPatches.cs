@@ -145,7 +145,7 @@ namespace LastChance.Integration
         {
             // Calls whose first argument is true, missing or not a bool run unchanged. Only a
             // false value is considered for blocking.
-            if (__args == null || __args.Length == 0 || !(__args[0] is bool stand) || stand)
+            if (__args == null || __args.Length == 0 || !(__args[0] is bool tumbling) || tumbling)
                 return true;
 
             try

@@ -251,8 +251,8 @@ internal static class DownedPlayerHealthGrabPatch
         var livePlayer = ReadMember(instance, type, "playerAvatar") as PlayerAvatar;
         // The collider is on unless PlayerAvatar.isDisabled reads true. A missing avatar or member
         // reads as false, which keeps the collider on.
-        bool liveDown = livePlayer is not null && ReadBool(livePlayer, typeof(PlayerAvatar), "isDisabled");
-        bool colliderActive = !liveDown;
+        bool liveDisabled = livePlayer is not null && ReadBool(livePlayer, typeof(PlayerAvatar), "isDisabled");
+        bool colliderActive = !liveDisabled;
         SetFieldIfPresent(instance, type, "colliderActive", colliderActive);
         if (ReadMember(instance, type, "physCollider") is Collider collider)
             collider.enabled = colliderActive;

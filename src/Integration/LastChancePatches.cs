@@ -189,7 +189,7 @@ namespace LastChance.Integration
 
         /// <summary>
         /// The checks run in a fixed order. A forced vanilla death is tested before the downed
-        /// check, so when ConsumeForcedVanillaDeath returns true the death proceeds even for a
+        /// check, so when IsForcedVanillaDeath returns true the death proceeds even for a
         /// downed player. A death arriving while downed is swallowed. Only after TryBeginDowned
         /// succeeds is health set to zero and the original skipped; if the downed state can't
         /// begin, the vanilla death runs.
@@ -200,7 +200,7 @@ namespace LastChance.Integration
             {
                 var player = ResolveAvatar(__instance);
                 if (player == null || !LastChancePlugin.IsLocalAvatar(player)) return true;
-                if (LastChancePlugin.ConsumeForcedVanillaDeath(player)) return true;
+                if (LastChancePlugin.IsForcedVanillaDeath(player)) return true;
                 if (LastChancePlugin.IsDowned(player)) return false;
                 // IsAllowedNow forces a full refresh instead of reading the cached flags, so a
                 // level or lobby change inside the 2.5-second poll window is seen before a death

@@ -60,12 +60,12 @@ internal static class NativeDownedHud
     private static Component? _protectionText;
     private static Component? _panelImage;
     private static Component? _barFillImage;
-    private static Component? _vignetteImage;
+    private static Component? _staticNoiseImage;
     private static Component? _topAccentImage;
     private static RectTransform? _barFillRect;
     private static Sprite? _whiteSprite;
-    private static Sprite? _vignetteSprite;
-    private static Texture2D? _vignetteTexture;
+    private static Sprite? _staticNoiseSprite;
+    private static Texture2D? _staticNoiseTexture;
     /// <summary>
     /// Unscaled-time deadline set by ShowRevived; UpdateProtection closes the panel once it passes.
     /// </summary>
@@ -234,7 +234,7 @@ internal static class NativeDownedHud
         // 0.12 s.
         _nextDownedHudRefreshAt = 0f;
         // Alpha 0 makes the static overlay invisible without deactivating its object.
-        if (_vignetteImage != null) SetColor(_vignetteImage, new Color(1f, 1f, 1f, 0f));
+        if (_staticNoiseImage != null) SetColor(_staticNoiseImage, new Color(1f, 1f, 1f, 0f));
         if (_protectionText != null) _protectionText.gameObject.SetActive(false);
         if (_urgencySource != null && _urgencySource.isPlaying) _urgencySource.Stop();
         _nextUrgencySoundAt = 0f;
@@ -266,7 +266,7 @@ internal static class NativeDownedHud
         if (_barFillRect != null) _barFillRect.sizeDelta = new Vector2(0f, _barFillRect.sizeDelta.y);
         // UpdateProtection closes the panel once this 1.5 s window has passed.
         _reviveToastUntil = UnityEngine.Time.unscaledTime + 1.5f;
-        if (_vignetteImage != null) SetColor(_vignetteImage, Color.clear);
+        if (_staticNoiseImage != null) SetColor(_staticNoiseImage, Color.clear);
         if (_urgencySource != null && _urgencySource.isPlaying) _urgencySource.Stop();
         // Shows or hides the protection label at once, from the starting duration.
         UpdateProtection(protectionSeconds);
@@ -378,8 +378,8 @@ internal static class NativeDownedHud
         // their own; the shared _whiteSprite is kept for reuse.
         if (_container != null) UnityEngine.Object.Destroy(_container);
         if (_urgencyClip != null) UnityEngine.Object.Destroy(_urgencyClip);
-        if (_vignetteSprite != null) UnityEngine.Object.Destroy(_vignetteSprite);
-        if (_vignetteTexture != null) UnityEngine.Object.Destroy(_vignetteTexture);
+        if (_staticNoiseSprite != null) UnityEngine.Object.Destroy(_staticNoiseSprite);
+        if (_staticNoiseTexture != null) UnityEngine.Object.Destroy(_staticNoiseTexture);
         _container = null;
         _panel = null;
         _panelImage = null;
@@ -407,13 +407,13 @@ internal static class NativeDownedHud
         _protectionText = null;
         _barFillImage = null;
         _barFillRect = null;
-        _vignetteImage = null;
+        _staticNoiseImage = null;
         _topAccentImage = null;
                 _hudCanvasOwner = null;
         _urgencySource = null;
         _urgencyClip = null;
-        _vignetteSprite = null;
-        _vignetteTexture = null;
+        _staticNoiseSprite = null;
+        _staticNoiseTexture = null;
         _nativeElementsHidden = false;
         _hudChildrenLogged = false;
     }
@@ -490,9 +490,9 @@ internal static class NativeDownedHud
             // Create the effect layer before the panel so the readable HUD pill is
             // always rendered above the red static overlay.
             // Static red glitch over the whole HUD; it sits behind the text/panel and never intercepts input.
-            var vignetteRect = CreateRect("RedVignette", root, Vector2.zero, Vector2.one, new Vector2(.5f, .5f), Vector2.zero, Vector2.zero);
-            _vignetteSprite = CreateVignetteSprite();
-            _vignetteImage = AddImage(vignetteRect.gameObject, new Color(.78f, .012f, .025f, 0f), _vignetteSprite);
+            var staticNoiseRect = CreateRect("RedVignette", root, Vector2.zero, Vector2.one, new Vector2(.5f, .5f), Vector2.zero, Vector2.zero);
+            _staticNoiseSprite = CreateStaticNoiseSprite();
+            _staticNoiseImage = AddImage(staticNoiseRect.gameObject, new Color(.78f, .012f, .025f, 0f), _staticNoiseSprite);
 
             // Bottom-centre panel with its bottom edge 112 px above the canvas bottom.
             _panel = CreateRect("DownedPanel", root, new Vector2(.5f, 0f), new Vector2(.5f, 0f), new Vector2(.5f, 0f), new Vector2(0f, 112f), new Vector2(PanelWidth, PanelHeight)).gameObject;
@@ -775,16 +775,16 @@ internal static class NativeDownedHud
     /// Returns the cached sprite if it exists; otherwise it builds a 128×128 noise texture. Repeat
     /// wrap with point filtering keeps the pixels sharp when the image stretches over the screen.
     /// </summary>
-    private static Sprite CreateVignetteSprite()
+    private static Sprite CreateStaticNoiseSprite()
     {
-        if (_vignetteTexture != null && _vignetteSprite != null) return _vignetteSprite;
+        if (_staticNoiseTexture != null && _staticNoiseSprite != null) return _staticNoiseSprite;
 
         const int size = 128;
         var texture = new Texture2D(size, size, TextureFormat.RGBA32, false);
         texture.name = "LastChance_StaticNoise_Texture";
         texture.wrapMode = TextureWrapMode.Repeat;
         texture.filterMode = FilterMode.Point;
-        _vignetteTexture = texture;
+        _staticNoiseTexture = texture;
 
         // Deterministic grayscale noise with varying alpha; the image color
         // tints it into the emergency static.
@@ -792,17 +792,17 @@ internal static class NativeDownedHud
         var pixels = new Color[size * size];
         for (int i = 0; i < pixels.Length; i++)
         {
-            float redChannel = (float)random.NextDouble();
+            float gray = (float)random.NextDouble();
             // Each pixel gets a random gray level with equal channels and an alpha between 0.18
             // and 0.78, so the Image color alone sets the tint.
             float alpha = Mathf.Lerp(.18f, .78f, (float)random.NextDouble());
-            pixels[i] = new Color(redChannel, redChannel, redChannel, alpha);
+            pixels[i] = new Color(gray, gray, gray, alpha);
         }
         texture.SetPixels(pixels);
         texture.Apply(false, false);
-        _vignetteSprite = Sprite.Create(texture, new Rect(0, 0, size, size), new Vector2(.5f, .5f));
-        _vignetteSprite.name = "LastChance_StaticNoise_Sprite";
-        return _vignetteSprite;
+        _staticNoiseSprite = Sprite.Create(texture, new Rect(0, 0, size, size), new Vector2(.5f, .5f));
+        _staticNoiseSprite.name = "LastChance_StaticNoise_Sprite";
+        return _staticNoiseSprite;
     }
 
     /// <summary>
@@ -812,7 +812,7 @@ internal static class NativeDownedHud
     /// </summary>
     private static void UpdateStaticEffect(DownedSession session)
     {
-        if (_vignetteImage == null) return;
+        if (_staticNoiseImage == null) return;
         float urgency = 1f - Mathf.Clamp01(session.SecondsRemaining / 10f);
         float flicker = .68f + .32f * Mathf.Sin(UnityEngine.Time.unscaledTime * Mathf.Lerp(5f, 16f, urgency));
         float redAlpha = LastChance.Configuration.LastChanceConfig.EnableRedScreenEffect.Value
@@ -820,7 +820,7 @@ internal static class NativeDownedHud
             : 0f;
         // The alpha is capped at 0.12 and is 0 when the red-screen setting is off. The near-white
         // tint lets the noise texture's gray values show through.
-        SetColor(_vignetteImage, new Color(.82f, .78f, .78f, Mathf.Clamp(redAlpha, 0f, .12f)));
+        SetColor(_staticNoiseImage, new Color(.82f, .78f, .78f, Mathf.Clamp(redAlpha, 0f, .12f)));
         if (_topAccentImage != null)
         {
             // The top accent follows the same flicker, with alpha between about 0.82 and 1.0,
