@@ -50,14 +50,12 @@ namespace LastChance
         /// NullReferenceException because Log dereferences Instance.
         /// </summary>
         internal static LastChancePlugin Instance { get; private set; } = null!;
-        internal static ManualLogSource Log => Instance._logger;
+        internal static ManualLogSource Log => Instance.Logger;
         /// <summary>
         /// Replaced with a fresh registry in Awake and cleared in OnDestroy; the initializer only
         /// keeps the property non-null before Awake runs.
         /// </summary>
         internal static DownedSessionRegistry Sessions { get; private set; } = new DownedSessionRegistry();
-
-        private ManualLogSource _logger => Logger;
 
         /// <summary>
         /// The avatar's world pose, plus the controller and tumble physics object stored relative
@@ -1197,16 +1195,14 @@ namespace LastChance
             try
             {
                 PlayerHealth health = avatar.playerHealth;
-                Type? stateType = CachedEyeOverrideStateType;
-                MethodInfo? method = CachedEyeMaterialOverrideMethod;
-                if (health == null || stateType == null || !stateType.IsEnum || method == null)
+                if (health == null || CachedEyeOverrideStateType == null || !CachedEyeOverrideStateType.IsEnum || CachedEyeMaterialOverrideMethod == null)
                 {
                     Log.LogWarning("[Last Chance] Cached EyeOverrideState/PlayerHealth API is unavailable; red eyes are disabled for this build.");
                     return;
                 }
 
-                object state = Enum.ToObject(stateType, enabled ? 1 : 0);
-                method.Invoke(health, new object[] { state, enabled ? 6.0f : 0.25f, 999999 });
+                object state = Enum.ToObject(CachedEyeOverrideStateType, enabled ? 1 : 0);
+                CachedEyeMaterialOverrideMethod.Invoke(health, new object[] { state, enabled ? 6.0f : 0.25f, 999999 });
 
                 if (enabled) RedEyeActiveKeys.Add(key); else
                 {
@@ -1219,8 +1215,7 @@ namespace LastChance
                 {
                     object? view = CachedAvatarPhotonViewField?.GetValue(avatar);
                     view ??= CachedHealthPhotonViewField?.GetValue(health);
-                    Type? rpcTargetType = CachedPhotonRpcTargetType;
-                    if (view != null && rpcTargetType != null)
+                    if (view != null && CachedPhotonRpcTargetType != null)
                     {
                         Type viewType = view.GetType();
                         if (!CachedPhotonRpcMethods.TryGetValue(viewType, out MethodInfo? rpc))
@@ -1232,7 +1227,7 @@ namespace LastChance
                                 ParameterInfo[] parameters = candidate.GetParameters();
                                 if (candidate.Name == "RPC" && parameters.Length == 3
                                     && parameters[0].ParameterType == typeof(string)
-                                    && parameters[1].ParameterType == rpcTargetType
+                                    && parameters[1].ParameterType == CachedPhotonRpcTargetType
                                     && parameters[2].ParameterType == typeof(object[]))
                                 {
                                     rpc = candidate;
@@ -1246,8 +1241,8 @@ namespace LastChance
                             object target;
                             // Uses the RpcTarget member named Others when it parses,
                             // case-insensitively, and otherwise the enum value 1.
-                            try { target = Enum.Parse(rpcTargetType, "Others", true); }
-                            catch { target = Enum.ToObject(rpcTargetType, 1); }
+                            try { target = Enum.Parse(CachedPhotonRpcTargetType, "Others", true); }
+                            catch { target = Enum.ToObject(CachedPhotonRpcTargetType, 1); }
                             rpc.Invoke(view, new object[] { "EyeMaterialOverrideRPC", target, new object[] { state, true } });
                         }
                     }

@@ -156,11 +156,10 @@ namespace LastChance.Integration
         static IEnumerable<MethodBase> TargetMethods()
         {
             Type type = AccessTools.TypeByName("Enemy");
-            FieldInfo target = TargetPlayerAvatarField;
             MethodInfo update = type == null ? null : AccessTools.Method(type, "Update", Type.EmptyTypes);
             // Patches the parameterless Update only when the field exists and is typed
             // PlayerAvatar, so the prefix's write of null matches the field.
-            if (target?.FieldType == typeof(PlayerAvatar) && update != null) yield return update;
+            if (TargetPlayerAvatarField?.FieldType == typeof(PlayerAvatar) && update != null) yield return update;
         }
 
         [HarmonyPrefix]

@@ -448,8 +448,7 @@ internal static class DownedPlayerHealthGrabPatch
         // Refresh the TTL before expiry so a still-held help request is not
         // cancelled. Clearing is still immediate.
         double now;
-        Type? photonType = PhotonNetworkType;
-        try { now = Convert.ToDouble(ReadStaticMember(photonType, "Time")); }
+        try { now = Convert.ToDouble(ReadStaticMember(PhotonNetworkType, "Time")); }
         catch { return; }
         // Skips a repeat of the same target unless it is a held target and 1 s has passed.
         // Example: published at 50.0 with expiry 52.5, a call at 50.6 is skipped and a call at
@@ -460,12 +459,11 @@ internal static class DownedPlayerHealthGrabPatch
 
         try
         {
-            var local = ReadStaticMember(photonType, "LocalPlayer");
-            Type? hashtableType = PhotonHashtableType;
-            if (local is null || hashtableType is null) return;
+            var local = ReadStaticMember(PhotonNetworkType, "LocalPlayer");
+            if (local is null || PhotonHashtableType is null) return;
             // Builds a Photon Hashtable reflectively, so writing through IDictionary fills the
             // type SetCustomProperties expects.
-            object? instance = Activator.CreateInstance(hashtableType);
+            object? instance = Activator.CreateInstance(PhotonHashtableType);
             if (instance is not IDictionary props) return;
             props[HelpTargetProperty] = targetViewId;
             // A cleared claim is written with expiry 0, so it is already expired on every client.
@@ -484,7 +482,7 @@ internal static class DownedPlayerHealthGrabPatch
                     var candidateParameters = candidate.GetParameters();
                     // The first parameter must accept a Photon Hashtable. Any remaining parameters
                     // are filled in below.
-                    if (candidateParameters.Length >= 1 && candidateParameters[0].ParameterType.IsAssignableFrom(hashtableType))
+                    if (candidateParameters.Length >= 1 && candidateParameters[0].ParameterType.IsAssignableFrom(PhotonHashtableType))
                     {
                         setCustomProperties = candidate;
                         break;
@@ -582,25 +580,21 @@ internal static class DownedPlayerHealthGrabPatch
         PlayerHealth? helperHealth = helper.playerHealth;
         if (targetHealth is null || helperHealth is null) return;
 
-        var field = HealthField;
-        if (field is null) return;
+        if (HealthField is null) return;
         int rescuerHealth;
-        try { rescuerHealth = Convert.ToInt32(field.GetValue(helperHealth)); }
+        try { rescuerHealth = Convert.ToInt32(HealthField.GetValue(helperHealth)); }
         catch { return; }
         // The donor must stay above zero. At 10 health they cannot give, and at 11 they give and
         // are left with 1.
         if (rescuerHealth <= HelpHealthCost) return;
 
         bool multiplayer = RuntimeCompatibilityGate.IsMultiplayerCached;
-        var healOther = HealOtherMethod;
-        var healOtherRpc = HealOtherRpcMethod;
-        var hurtOther = HurtOtherMethod;
         // Multiplayer needs HealOtherRPC, either to run it locally or to target it by name. Single
         // player accepts either heal method.
-        bool healAvailable = multiplayer ? healOtherRpc is not null : healOther is not null;
+        bool healAvailable = multiplayer ? HealOtherRpcMethod is not null : HealOtherMethod is not null;
         // The donor is hurt either through the direct HurtOther method or through a PhotonView RPC
         // to all clients.
-        bool hurtAvailable = hurtOther is not null || HasPhotonRpcRoute(helperHealth);
+        bool hurtAvailable = HurtOtherMethod is not null || HasPhotonRpcRoute(helperHealth);
         if (!healAvailable || !hurtAvailable)
         {
             LastChancePlugin.Log.LogWarning("[Last Chance] Health transfer unavailable: the target HealOtherRPC or donor HurtOther/HurtOtherRPC route could not be resolved.");
@@ -612,12 +606,12 @@ internal static class DownedPlayerHealthGrabPatch
             // Healing runs first. If it fails, the exception below skips the donor hurt, so no
             // health is taken without being given.
             if (!TryApplyReviveContribution(
-                    target, targetHealth, HelpHealthCost, multiplayer, healOther, healOtherRpc))
+                    target, targetHealth, HelpHealthCost, multiplayer, HealOtherMethod, HealOtherRpcMethod))
                 throw new MissingMethodException("Could not deliver HealOtherRPC to the downed player's owning client.");
 
             // Arguments follow the resolved (int, Vector3, bool, int, bool) signature in order.
-            if (hurtOther is not null)
-                hurtOther.Invoke(helperHealth, new object[] { HelpHealthCost, Vector3.zero, false, -1, false });
+            if (HurtOtherMethod is not null)
+                HurtOtherMethod.Invoke(helperHealth, new object[] { HelpHealthCost, Vector3.zero, false, -1, false });
             else if (!TryInvokeHurtOtherRpc(helperHealth, HelpHealthCost))
                 throw new MissingMethodException("Could not invoke PlayerHealth.HurtOtherRPC through PhotonView.");
 
@@ -727,15 +721,14 @@ internal static class DownedPlayerHealthGrabPatch
         // actual call resolve the same overload.
         if (PhotonRpcMethodCache.TryGetValue(viewType, out var cached)) return cached;
         MethodInfo? found = null;
-        Type? target = PhotonRpcTargetType;
-        if (target is not null)
+        if (PhotonRpcTargetType is not null)
         {
             foreach (MethodInfo candidate in viewType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 var parameters = candidate.GetParameters();
                 if (candidate.Name == "RPC" && parameters.Length == 3 &&
                     parameters[0].ParameterType == typeof(string) &&
-                    parameters[1].ParameterType == target &&
+                    parameters[1].ParameterType == PhotonRpcTargetType &&
                     parameters[2].ParameterType == typeof(object[]))
                 {
                     found = candidate;
@@ -763,12 +756,11 @@ internal static class DownedPlayerHealthGrabPatch
         try
         {
             object? photonView = GetPhotonView(donorHealth);
-            var target = PhotonRpcTargetType;
             var method = photonView is null ? null : GetPhotonRpcMethod(photonView.GetType());
-            if (photonView is null || target is null || method is null) return false;
+            if (photonView is null || PhotonRpcTargetType is null || method is null) return false;
             // RpcTarget is parsed by name, ignoring case, because the enum type is only known
             // through reflection. All runs the RPC on every client, including this one.
-            object? all = Enum.Parse(target, "All", true);
+            object? all = Enum.Parse(PhotonRpcTargetType, "All", true);
             var parameters = new object?[] { amount, Vector3.zero, false, -1, false };
             // The HurtOtherRPC arguments mirror the direct HurtOther call.
             method.Invoke(photonView, new object?[] { "HurtOtherRPC", all, parameters });

@@ -402,16 +402,15 @@ namespace LastChance.Integration
         /// </summary>
         private static void RefreshPhotonHandshake()
         {
-            var photon = PhotonNetworkType;
-            if (photon == null)
+            if (PhotonNetworkType == null)
             {
                 SetCompatibility(false, "PhotonNetwork could not be found.");
                 return;
             }
 
-            var room = ReadStaticMember(photon, "CurrentRoom");
-            var localPlayer = ReadStaticMember(photon, "LocalPlayer");
-            var playerListObject = ReadStaticMember(photon, "PlayerList");
+            var room = ReadStaticMember(PhotonNetworkType, "CurrentRoom");
+            var localPlayer = ReadStaticMember(PhotonNetworkType, "LocalPlayer");
+            var playerListObject = ReadStaticMember(PhotonNetworkType, "PlayerList");
             if (room == null || localPlayer == null || playerListObject is not IEnumerable players)
             {
                 SetCompatibility(false, "Waiting for the multiplayer room/player list.");
@@ -432,8 +431,7 @@ namespace LastChance.Integration
                 _lastLoggedCompatibility = null;
             }
 
-            bool advertised = AdvertiseLocalPlayer(localPlayer);
-            if (!advertised)
+            if (!AdvertiseLocalPlayer(localPlayer))
             {
                 SetCompatibility(false, "Could not advertise this Last Chance version to Photon.");
                 return;
@@ -475,9 +473,8 @@ namespace LastChance.Integration
             try
             {
                 if (HasMatchingVersion(localPlayer)) return true;
-                var hashType = PhotonHashtableType;
-                if (hashType == null) return false;
-                var values = Activator.CreateInstance(hashType);
+                if (PhotonHashtableType == null) return false;
+                var values = Activator.CreateInstance(PhotonHashtableType);
                 if (values is not IDictionary dictionary) return false;
                 dictionary[VersionProperty] = LastChancePlugin.PluginVersion;
 
@@ -491,7 +488,7 @@ namespace LastChance.Integration
                         var parameters = candidate.GetParameters();
                         // IsAssignableFrom accepts a parameter typed as the Hashtable itself or as
                         // any type it derives from or implements.
-                        if (parameters.Length >= 1 && parameters[0].ParameterType.IsAssignableFrom(hashType))
+                        if (parameters.Length >= 1 && parameters[0].ParameterType.IsAssignableFrom(PhotonHashtableType))
                         {
                             method = candidate; break;
                         }

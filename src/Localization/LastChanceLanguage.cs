@@ -181,12 +181,11 @@ namespace LastChance.Localization
             try
             {
                 ResolveLocaleTypes();
-                var localizationSettingsType = _cachedLocalizationSettingsType;
                 // First source is the static SelectedLocale on LocalizationSettings, read through
                 // Identifier.Code. If the code is missing or blank, the locale object's own
                 // ToString is used. When the type was not found, ReadStaticMember returns null and
                 // this block is skipped.
-                var selectedLocale = ReadStaticMember(localizationSettingsType, "SelectedLocale");
+                var selectedLocale = ReadStaticMember(_cachedLocalizationSettingsType, "SelectedLocale");
                 if (selectedLocale != null)
                 {
                     var identifier = ReadInstanceMember(selectedLocale, "Identifier");
@@ -205,10 +204,9 @@ namespace LastChance.Localization
             try
             {
                 ResolveLocaleTypes();
-                var fallbackManager = _cachedFallbackManagerType;
                 foreach (var member in new[] { "ActiveLocale", "CurrentLocale", "Locale", "SelectedLocale" })
                 {
-                    var value = ReadStaticMember(fallbackManager, member);
+                    var value = ReadStaticMember(_cachedFallbackManagerType, member);
                     if (value == null) continue;
                     var identifier = ReadInstanceMember(value, "Identifier");
                     var codeValue = identifier == null ? null : ReadInstanceMember(identifier, "Code");
