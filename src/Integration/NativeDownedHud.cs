@@ -39,11 +39,11 @@ internal static class NativeDownedHud
     /// </summary>
     private const float ProgressBarWidth = 280f;
 
-        /// <summary>
-        /// EnsureAttached treats the HUD as attached only while _container is a direct child of
-        /// this component's transform.
-        /// </summary>
-        private static Component? _hudCanvasOwner;
+    /// <summary>
+    /// EnsureAttached treats the HUD as attached only while _container is a direct child of
+    /// this component's transform.
+    /// </summary>
+    private static Component? _hudCanvasOwner;
     private static GameObject? _container;
     private static GameObject? _panel;
     private static Component? _title;
@@ -85,11 +85,11 @@ internal static class NativeDownedHud
     private static bool _componentTypesResolved;
     private static bool _missingHudCanvasLogged;
     private static bool _missingUiTypesLogged;
-        /// <summary>
-        /// Earliest unscaled time for the next HUDCanvas search, so a missing canvas is searched
-        /// for at most every 0.5 s.
-        /// </summary>
-        private static float _nextOwnerLookup;
+    /// <summary>
+    /// Earliest unscaled time for the next HUDCanvas search, so a missing canvas is searched
+    /// for at most every 0.5 s.
+    /// </summary>
+    private static float _nextOwnerLookup;
     private static bool _nativeElementsHidden;
     /// <summary>
     /// Maps each game HUD object this class deactivated to its earlier activeSelf. Only active
@@ -145,12 +145,12 @@ internal static class NativeDownedHud
     /// </summary>
     private static float _nextUrgencySoundAt;
 
-        /// <summary>
-        /// Repaints the downed panel from the session; callers may call it every frame. It attaches
-        /// the HUD if needed, hides matching game stat objects when ReplaceDownedHud is on, then
-        /// updates text, the bar, the static overlay and the beep.
-        /// </summary>
-        internal static void Show(DownedSession session)
+    /// <summary>
+    /// Repaints the downed panel from the session; callers may call it every frame. It attaches
+    /// the HUD if needed, hides matching game stat objects when ReplaceDownedHud is on, then
+    /// updates text, the bar, the static overlay and the beep.
+    /// </summary>
+    internal static void Show(DownedSession session)
     {
         float now = UnityEngine.Time.unscaledTime;
         // While the panel is showing, repaints are throttled to one per 0.12 s, about every 7th or
@@ -159,9 +159,9 @@ internal static class NativeDownedHud
         if (_panel != null && _panel.activeSelf && now < _nextDownedHudRefreshAt) return;
         _nextDownedHudRefreshAt = now + 0.12f;
 
-                // Passing true lets a fresh build hide the game's stat objects during
-                // construction.
-                if (!EnsureAttached(true)) return;
+        // Passing true lets a fresh build hide the game's stat objects during
+        // construction.
+        if (!EnsureAttached(true)) return;
         if (_panel != null && !_panel.activeSelf) _panel.SetActive(true);
 
         if (LastChance.Configuration.LastChanceConfig.ReplaceDownedHud.Value)
@@ -409,7 +409,7 @@ internal static class NativeDownedHud
         _barFillRect = null;
         _staticNoiseImage = null;
         _topAccentImage = null;
-                _hudCanvasOwner = null;
+        _hudCanvasOwner = null;
         _urgencySource = null;
         _urgencyClip = null;
         _staticNoiseSprite = null;
@@ -418,12 +418,12 @@ internal static class NativeDownedHud
         _hudChildrenLogged = false;
     }
 
-        /// <summary>
-        /// Returns true only when the overlay exists under the current canvas owner. Otherwise it
-        /// discards any stale copy and, at most every 0.5 s, tries to build a new one. Any failure
-        /// during the build leaves the class fully reset.
-        /// </summary>
-        private static bool EnsureAttached(bool hideVanillaStats = false)
+    /// <summary>
+    /// Returns true only when the overlay exists under the current canvas owner. Otherwise it
+    /// discards any stale copy and, at most every 0.5 s, tries to build a new one. Any failure
+    /// during the build leaves the class fully reset.
+    /// </summary>
+    private static bool EnsureAttached(bool hideVanillaStats = false)
     {
         if (_container != null && _hudCanvasOwner != null
             && _container.transform.parent == _hudCanvasOwner.transform)
