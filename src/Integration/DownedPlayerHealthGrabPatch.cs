@@ -70,10 +70,10 @@ internal static class DownedPlayerHealthGrabPatch
     /// </summary>
     private static int _lastPublishedHelpTarget = int.MinValue;
     /// <summary>
-    /// One shared throttle for all warnings in this class, each of which may log at most once every
-    /// 5 s.
+    /// Earliest unscaled time for the next warning: one shared throttle for all warnings in this
+    /// class, each of which may log at most once every 5 s.
     /// </summary>
-    private static float _lastMissingApiWarningAt;
+    private static float _nextWarningAt;
     private static double _lastHelpPropertyRefreshAt;
     /// <summary>
     /// Instance id of the downed avatar the local player is currently helping, or 0. It decides
@@ -138,7 +138,7 @@ internal static class DownedPlayerHealthGrabPatch
     {
         NextTransferAt.Clear();
         NextHealthGrabPollAt.Clear();
-        _lastMissingApiWarningAt = 0f;
+        _nextWarningAt = 0f;
         _lastPublishedHelpTarget = int.MinValue;
         _localHelperTargetId = 0;
         _lastHelpPropertyRefreshAt = 0d;
@@ -223,9 +223,9 @@ internal static class DownedPlayerHealthGrabPatch
         {
             // Exceptions never escape into the game's Update, and the shared throttle limits the
             // log to one line per 5 s.
-            if (Time.unscaledTime >= _lastMissingApiWarningAt)
+            if (Time.unscaledTime >= _nextWarningAt)
             {
-                _lastMissingApiWarningAt = Time.unscaledTime + 5f;
+                _nextWarningAt = Time.unscaledTime + 5f;
                 LastChancePlugin.Log.LogWarning($"[Last Chance] Health-grab override failed safely. {ex.Message}");
             }
         }
@@ -507,9 +507,9 @@ internal static class DownedPlayerHealthGrabPatch
         }
         catch (Exception ex)
         {
-            if (Time.unscaledTime >= _lastMissingApiWarningAt)
+            if (Time.unscaledTime >= _nextWarningAt)
             {
-                _lastMissingApiWarningAt = Time.unscaledTime + 5f;
+                _nextWarningAt = Time.unscaledTime + 5f;
                 LastChancePlugin.Log.LogWarning($"[Last Chance] Could not publish multiplayer help intent: {ex.Message}");
             }
         }
@@ -768,9 +768,9 @@ internal static class DownedPlayerHealthGrabPatch
         }
         catch (Exception ex)
         {
-            if (Time.unscaledTime >= _lastMissingApiWarningAt)
+            if (Time.unscaledTime >= _nextWarningAt)
             {
-                _lastMissingApiWarningAt = Time.unscaledTime + 5f;
+                _nextWarningAt = Time.unscaledTime + 5f;
                 LastChancePlugin.Log.LogWarning($"[Last Chance] PhotonView.HurtOtherRPC transfer failed: {ex.Message}");
             }
             return false;
