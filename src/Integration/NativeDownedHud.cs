@@ -524,7 +524,7 @@ internal static class NativeDownedHud
             _rescuePrompt.gameObject.SetActive(false);
 
             // Shares the downed panel's position and width but is 142 px tall.
-            _helperPanel = CreateRect("HelperPanel", root, new Vector2(.5f, 0f), new Vector2(.5f, 0f), new Vector2(.5f, 0f), new Vector2(0f, 112f), new Vector2(425f, 142f)).gameObject;
+            _helperPanel = CreateRect("HelperPanel", root, new Vector2(.5f, 0f), new Vector2(.5f, 0f), new Vector2(.5f, 0f), new Vector2(0f, 112f), new Vector2(PanelWidth, 142f)).gameObject;
             AddImage(_helperPanel, new Color(.012f, .012f, .016f, .50f));
             var helperAccent = CreateRect("HelperTopAccent", _helperPanel.transform, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(.5f, 1f), Vector2.zero, new Vector2(0f, 3f)).gameObject;
             _helperAccentImage = AddImage(helperAccent, new Color(.78f, .025f, .035f, .95f));
